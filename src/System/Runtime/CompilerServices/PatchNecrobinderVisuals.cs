@@ -24,9 +24,10 @@ public static class PatchNecrobinderVisuals
             return;
         }
 
-        // Anti-aliasing is set before the %Visuals check, so it still applies when the later swap
-        // bails out.
-        ApplyConfiguredMsaa(__result);
+        // The fresh visuals have no viewport until they enter a tree, so anti-aliasing is applied
+        // then; it is hooked up before the %Visuals check, so it still applies when the swap bails out.
+        var created = __result;
+        created.TreeEntered += () => ApplyConfiguredMsaa(created);
 
         Node? visuals = __result.GetNodeOrNull("%Visuals");
         if (visuals == null || !GodotObject.IsInstanceValid(visuals))
