@@ -83,12 +83,10 @@ namespace Godot
         public static implicit operator Variant(bool value) => new(value);
         public static implicit operator Variant(int value) => new(value);
         public static implicit operator Variant(float value) => new(value);
-        public static implicit operator Variant(double value) => new(value);
         public static implicit operator Variant(string? value) => new(value);
         public static implicit operator Variant(Vector2 value) => new(value);
         public static implicit operator Variant(Color value) => new(value);
         public static implicit operator Variant(GodotObject? value) => new(value);
-        public static implicit operator Variant(Collections.Array? value) => new(value);
     }
 
     public readonly struct Callable
