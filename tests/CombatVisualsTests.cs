@@ -41,6 +41,7 @@ public class CombatVisualsTests
     public void Msaa_follows_the_setting(int setting, RenderingServer.ViewportMsaa expected)
     {
         SaveManager.Instance.SettingsSave.Msaa = setting;
+        new SpineSkeletonDataResource(["idle_loop"]).TakeOverPath(SkeletonPath);
         var tree = new SceneTree();
         RenderingServer.ViewportSetMsaa2D(tree.Root.GetViewportRid(), RenderingServer.ViewportMsaa.Msaa4X);
 
