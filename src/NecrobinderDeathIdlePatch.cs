@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using MegaCrit.Sts2.Core.Animation;
 using MegaCrit.Sts2.Core.Bindings.MegaSpine;
@@ -18,10 +19,9 @@ public static class PatchNecrobinderDeathIdle
     private const string DeathIdleAnimation = "die_idle";
 
     /// <summary>
-    /// Entries are never removed, so every Necrobinder animator generated stays referenced by this
-    /// set.
+    /// Keys are held weakly, so an animator the game drops can still be collected.
     /// </summary>
-    private static readonly HashSet<CreatureAnimator> TrackedAnimators = new();
+    private static readonly ConditionalWeakTable<CreatureAnimator, object> TrackedAnimators = new();
 
     /// <summary>
     /// Looked up by name; if a field is absent the lookup is null, and the null-conditional reads
@@ -59,7 +59,7 @@ public static class PatchNecrobinderDeathIdle
 
         // Tracking happens after the link is cleared, so every tracked animator relies on the
         // completion patch to enter the death idle.
-        TrackedAnimators.Add(__result);
+        TrackedAnimators.AddOrUpdate(__result, DeathIdleAnimation);
     }
 
     // Walk the any-state's "Dead" branch targets and yield those that are the "die" state.
@@ -90,7 +90,7 @@ public static class PatchNecrobinderDeathIdle
         }
     }
 
-    internal static bool IsTracked(CreatureAnimator animator) => TrackedAnimators.Contains(animator);
+    internal static bool IsTracked(CreatureAnimator animator) => TrackedAnimators.TryGetValue(animator, out _);
 }
 
 // After the animator handles a completed clip, a tracked animator that is still in the "die"

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using MegaCrit.Sts2.Core.Animation;
 using MegaCrit.Sts2.Core.Bindings.MegaSpine;
 using MegaCrit.Sts2.Core.Models;
@@ -50,4 +51,18 @@ public class DeathIdleTests
         Assert.Equal(("idle_loop", true), tracks.GetCurrent(0));
         Assert.Equal("idle_loop", animator.CurrentStateId);
     }
+
+    [Fact]
+    public void A_dropped_animator_can_be_collected()
+    {
+        var dropped = Dropped();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+
+        Assert.False(dropped.IsAlive);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference Dropped() => new(Animator(new Necrobinder(), "idle_loop", "die", "die_idle").Animator);
 }
