@@ -4,7 +4,6 @@ using HarmonyLib;
 using MegaCrit.Sts2.Core.Bindings.MegaSpine;
 using MegaCrit.Sts2.Core.Nodes.Screens.Shops;
 using Godot;
-using GC = Godot.GodotObject;
 
 /// <summary>
 /// Resize and reposition the Necrobinder shop skeleton, play its idle animation
@@ -26,7 +25,7 @@ public static class PatchNecrobinderMerchant
         try
         {
             var spineNode = __instance.GetNodeOrNull("SpineSprite");
-            if (spineNode == null || !GC.IsInstanceValid(spineNode))
+            if (spineNode == null || !GodotObject.IsInstanceValid(spineNode))
                 return __exception;
 
             // Check if this is Necrobinder by examining the skeleton resource path
@@ -68,7 +67,7 @@ public static class PatchNecrobinderMerchant
 
             // Remove fire VFX node
             var headBone = spineNode.GetNodeOrNull("HeadBoneNode");
-            if (headBone != null && GC.IsInstanceValid(headBone))
+            if (headBone != null && GodotObject.IsInstanceValid(headBone))
             {
                 GD.Print("[SELROVIK] Merchant: Removing fire VFX node");
                 // QueueFree defers the removal to the end of the frame, so the node still exists
