@@ -67,26 +67,26 @@ public static class PatchNecrobinderVisuals
         {
             // Reads the skeleton's skin and slots through dynamic calls, so any mismatch throws
             // into the catch below instead of breaking combat setup.
-            GodotObject? oldSkeleton = visuals.Call("get_skeleton").As<GodotObject>();
-            GodotObject? skin = oldSkeleton?.Call("get_skin").As<GodotObject>();
-            Godot.Collections.Array? slots = oldSkeleton?.Call("get_slots").As<Godot.Collections.Array>();
-            if (oldSkeleton != null && skin != null && slots != null)
+            GodotObject? skeleton = visuals.Call("get_skeleton").As<GodotObject>();
+            GodotObject? skin = skeleton?.Call("get_skin").As<GodotObject>();
+            Godot.Collections.Array? slots = skeleton?.Call("get_slots").As<Godot.Collections.Array>();
+            if (skeleton != null && skin != null && slots != null)
             {
                 Godot.Collections.Array? attachments = skin.Call("get_attachments").As<Godot.Collections.Array>();
                 if (attachments != null)
                 {
                     foreach (Variant v in attachments)
                     {
-                        GodotObject? k = v.As<GodotObject>();
-                        if (k == null) continue;
-                        int slotIndex = k.Call("get_slot_index").AsInt32();
-                        Variant attachment = k.Call("get_attachment");
+                        GodotObject? entry = v.As<GodotObject>();
+                        if (entry == null) continue;
+                        int slotIndex = entry.Call("get_slot_index").AsInt32();
+                        Variant attachment = entry.Call("get_attachment");
                         // Empty attachments are skipped so a slot never gets cleared to nil.
                         if (attachment.VariantType == Variant.Type.Nil) continue;
                         // Slot indices past the slot list are skipped, not thrown.
                         if (slotIndex >= slots.Count) continue;
-                        GodotObject? d = slots[slotIndex].As<GodotObject>();
-                        d?.Call("set_attachment", attachment);
+                        GodotObject? slot = slots[slotIndex].As<GodotObject>();
+                        slot?.Call("set_attachment", attachment);
                     }
                 }
             }
