@@ -316,8 +316,8 @@ public static class PatchNecrobinderRestSiteHideFlameGlow
 
         // Fade the glow layer's layer_brightness down to the resting 0.7.
         if (__instance.IsInsideTree())
-            __instance.CreateTween().TweenMethod(Callable.From((float value) => material.SetShaderParameter("layer_brightness", value)), 1f, 0.7f, 0.25);
+            __instance.CreateTween().TweenMethod(Callable.From((float value) => material.SetShaderParameter("layer_brightness", value)), 1f, PatchNecrobinderRestSite.FlameOffGlowBrightness, 0.25);
         else
-            material.SetShaderParameter("layer_brightness", 0.7f);
+            material.SetShaderParameter("layer_brightness", PatchNecrobinderRestSite.FlameOffGlowBrightness);
     }
 }
