@@ -32,7 +32,7 @@ public static class PatchCombatBackgroundAspectReady
         if (bgContainer == null || window == null || window.Size.Y <= 0)
             return;
 
-        float ratio = (float)window.Size.X / (float)window.Size.Y;
+        float ratio = (float)window.Size.X / window.Size.Y;
         if (ratio <= 16f / 9f)
         {
             bgContainer.Scale = Godot.Vector2.One * 0.9f;
@@ -82,7 +82,7 @@ public static class PatchCombatRoomBackgroundSetup
         if (background == null || window == null || window.Size.Y <= 0)
             return;
 
-        float ratio = (float)window.Size.X / (float)window.Size.Y;
+        float ratio = (float)window.Size.X / window.Size.Y;
         if (ratio <= 16f / 9f)
         {
             background.Scale = Godot.Vector2.One;
