@@ -105,7 +105,7 @@ public static class PatchNecrobinderDeathIdleOnCompleted
     [HarmonyPostfix]
     public static void Postfix(CreatureAnimator __instance)
     {
-        // The cheap set lookup runs first, so untracked animators skip all reflection.
+        // The cheap table lookup runs first, so untracked animators skip all reflection.
         if (!PatchNecrobinderDeathIdle.IsTracked(__instance)) return;
         if (PatchNecrobinderDeathIdle.CurrentStateField?.GetValue(__instance) is not AnimState current) return;
         // This runs after the original handler, so it only acts when the animator is still on
